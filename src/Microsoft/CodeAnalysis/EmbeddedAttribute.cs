@@ -1,0 +1,7 @@
+namespace Microsoft.CodeAnalysis
+{
+    // Marqueur des types embarqués par le compilateur.
+    internal sealed class EmbeddedAttribute : System.Attribute
+    {
+    }
+}
