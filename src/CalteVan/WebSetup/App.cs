@@ -794,7 +794,7 @@ namespace CalteVan.WebSetup
         /// Keeps letters, digits, dots and hyphens and maps every other character to '_', one for
         /// one, so the folder name has the same length as the version.
         /// </summary>
-        private static string Safe(string version)
+        internal static string Safe(string version)
         {
             char[] chars = version.ToCharArray();
             for (int i = 0; i < chars.Length; i++)
@@ -811,6 +811,27 @@ namespace CalteVan.WebSetup
         public void Dispose()
         {
             _http.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// An installer already downloaded and checked on an earlier run.
+    /// </summary>
+    internal static class VerifiedCache
+    {
+        /// <summary>
+        /// Whether the file InstallerAsync would return is already there with the published size
+        /// and hash.
+        /// </summary>
+        /// <param name="folder">Download folder.</param>
+        /// <param name="version">Offered version; its folder name is mapped as Downloader maps it.</param>
+        /// <param name="file">Installer name.</param>
+        /// <param name="size">Installer size in bytes.</param>
+        /// <param name="sha256">Installer SHA-256, hex.</param>
+        /// <returns>True when intact.</returns>
+        public static bool Intact(string folder, string version, string file, long size, string sha256)
+        {
+            return Hasher.SameFile(Path.Combine(folder, Downloader.Safe(version), Texts.Sanitize(file)), size, sha256);
         }
     }
 

@@ -43,7 +43,7 @@ namespace CalteVan.WebSetup
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
             AutoScaleMode = AutoScaleMode.None;
-            _scale = Math.Max(1f, DeviceDpi / 96f);
+            using (var screen = Graphics.FromHwnd(IntPtr.Zero)) _scale = Math.Max(1f, screen.DpiX / 96f);
             Font = new Font("Segoe UI", 10f);
             BackColor = SystemColors.Window;
 

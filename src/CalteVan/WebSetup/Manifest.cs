@@ -62,13 +62,22 @@ namespace CalteVan.WebSetup
         public bool Verify() => ReleaseKey.Verify(SignedText, Signature, ReleaseKey.Current);
 
         /// <summary>A file we already have and trust needs no second download.</summary>
-        public bool Matches(string path)
+        public bool Matches(string path) => Hasher.SameFile(path, Size, Sha256);
+
+        /// <summary>Where the installer stands in the source folder, its name escaped.</summary>
+        public static Uri FeedUrl(Uri source, string file) => new Uri(source, Uri.EscapeDataString(file));
+    }
+
+    /// <summary>Checks a file on disk against a published size and sha-256.</summary>
+    internal static class Hasher
+    {
+        public static bool SameFile(string path, long size, string sha256)
         {
             var fi = new FileInfo(path);
-            if (!fi.Exists || fi.Length != Size) return false;
+            if (!fi.Exists || fi.Length != size) return false;
             using (var f = System.IO.File.OpenRead(path))
             using (var sha = SHA256.Create())
-                return ReleaseKey.Hex(sha.ComputeHash(f)) == Sha256;
+                return string.Equals(ReleaseKey.Hex(sha.ComputeHash(f)), sha256, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

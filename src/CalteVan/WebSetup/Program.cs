@@ -18,7 +18,7 @@ namespace CalteVan.WebSetup
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            if (Environment.OSVersion.Version.Major < 10)
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major < 10)
             {
                 MessageBox.Show(Texts.Old, Texts.Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return 1;

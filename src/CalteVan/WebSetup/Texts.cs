@@ -132,6 +132,16 @@ namespace CalteVan.WebSetup
             "The installation could not finish. Try again, or use the full installers from the site.",
             "La instalación no ha podido terminar. Vuelve a intentarlo o usa los instaladores completos del sitio.",
             "A instalação não pôde terminar. Tente de novo ou use os instaladores completos do site.");
+        public static string Corrupt => Of(
+            "Le fichier reçu ne correspond pas à celui que nomme la publication : il a été écarté.",
+            "The file received does not match the one the release names: it was discarded.",
+            "El archivo recibido no coincide con el que indica la publicación: se ha descartado.",
+            "O ficheiro recebido não corresponde ao indicado pela publicação: foi descartado.");
+        public static string NeedsTls => Of(
+            "Le téléchargement n'a pas pu commencer : une connexion sécurisée (TLS) est nécessaire.",
+            "The download could not start: a secure connection (TLS) is needed.",
+            "La descarga no ha podido empezar: se necesita una conexión segura (TLS).",
+            "A transferência não pôde começar: é necessária uma ligação segura (TLS).");
         public static string FullInstaller =>
             Of("Installateurs complets (hors ligne)", "Full installers (offline)", "Instaladores completos (sin conexión)", "Instaladores completos (offline)");
         public static string Old =>
@@ -163,6 +173,14 @@ namespace CalteVan.WebSetup
             "Desinstalar o {0}? As aplicações instaladas (CalteVan, HeyDevice…) ficam neste PC; continuam a atualizar-se sozinhas."), Suite);
         public static string Uninstalled => string.Format(Of(
             "{0} a été désinstallé.", "{0} was uninstalled.", "{0} se ha desinstalado.", "O {0} foi desinstalado."), Suite);
+
+        /// <summary>Nom de fichier tel qu'enregistré sur le disque : chaque caractère interdit
+        /// dans un nom de fichier devient '_'.</summary>
+        public static string Sanitize(string file)
+        {
+            var bad = System.IO.Path.GetInvalidFileNameChars();
+            return new string(file.Select(c => bad.Contains(c) ? '_' : c).ToArray());
+        }
 
         /// <summary>Taille en Mo, au format de la culture courante.</summary>
         public static string Size(long bytes)
