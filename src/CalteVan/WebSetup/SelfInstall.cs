@@ -260,7 +260,9 @@ namespace CalteVan.WebSetup
         /// </summary>
         private static void Shortcut(string path, string target)
         {
-            var t = Type.GetTypeFromProgID("WScript.Shell");
+            Type t;
+            try { t = Type.GetTypeFromProgID("WScript.Shell"); }
+            catch (NotImplementedException) { return; } // a runtime without COM activation: no shortcut either
             if (t == null) return;
             var shell = Activator.CreateInstance(t);
             try
