@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Threading;
 using CalteVan.WebSetup.Stubs;
 
 namespace CalteVan.WebSetup.Tests
@@ -31,6 +32,14 @@ namespace CalteVan.WebSetup.Tests
         public string Release => Path.Combine(Root, "release");
         public string KeyFile => Path.Combine(Root, "key.xml");
         public string Downloads => Path.Combine(Root, "downloads");
+
+        /// <summary>Polls the condition for up to the given seconds.</summary>
+        public static bool Until(Func<bool> done, int seconds = 20)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; Thread.Sleep(200))
+                if (done()) return true;
+            return done();
+        }
 
         public void Dispose()
         {
