@@ -350,7 +350,10 @@ namespace CalteVan.WebSetup
                 row.About.Location = P(96, top + 26);
                 row.Status.Location = P(96, top + 64);
                 row.Action.Location = P(486, top + 16);
-                var end = top + 64 + (row.Status.PreferredWidth > row.Status.Width ? 42 : 24);
+                var status = row.Status.PreferredWidth > row.Status.Width ? 42 : 24;
+                // The status keeps to the height it is given, so it covers neither the parental box nor the next row.
+                row.Status.Height = S(378, status).Height;
+                var end = top + 64 + status;
                 if (row.Parental != null && row.Parental.Visible) { row.Parental.Location = P(100, end); end += 26; }
                 y = end + 10;
             }
