@@ -24,6 +24,8 @@ namespace CalteVan.WebSetup.Stubs
 
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", app[0]);
             Directory.CreateDirectory(folder);
+            // Unlinked first, as a running copy of the old exe (the suite's own) keeps its file.
+            File.Delete(Path.Combine(folder, app[2]));
             File.WriteAllText(Path.Combine(folder, app[2]), "stand-in " + app[0] + " " + app[1]);
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + app[0]))
             {
