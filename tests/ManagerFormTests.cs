@@ -83,10 +83,20 @@ namespace CalteVan.WebSetup.Tests
         }
 
         [Fact]
-        public void AutoEndsWithOneWhenTheCatalogIsNotSignedByTheReleaseKey()
+        public void AutoEndsWithOneWhenTheCatalogOrTheInstallerIsNotTheReleasedOne()
         {
+            Forget();
             using (var s = new Stage())
+            {
                 Assert.Equal(1, Start("/auto", "/source=" + s.Source, "/testkey=" + s.KeyFile));
+
+                var served = Path.Combine(s.Release, "CalteVan-Setup-2.4.0.exe");
+                var bytes = File.ReadAllBytes(served);
+                bytes[100] ^= 0xff;
+                File.WriteAllBytes(served, bytes);
+                Assert.Equal(1, Start(DryRun(s, "/auto")));
+                Assert.Empty(Logged(s));
+            }
         }
 
         [Fact]
