@@ -133,6 +133,23 @@ namespace CalteVan.WebSetup.Tests
         }
 
         [Fact]
+        public void PeriodicCheckThatFallsDuringAnInstallIsDueAgainAfterIt()
+        {
+            Forget();
+            using (var s = new Stage())
+            {
+                ReleaseKey.Current = s.Key;
+                using (var w = new Window("/source=" + s.Source))
+                {
+                    Assert.True(Stage.Until(() => w.On(() => w.Click(Texts.Install) && w.Tick())));
+                    Assert.True(Stage.Until(() => w.Shows(Texts.Installed("2.4.0")), 60));
+                    Assert.True(w.CheckIsDue);
+                }
+            }
+            Forget();
+        }
+
+        [Fact]
         public void TrayAnnouncesANewUpdateOnceAndUpdatesQuietlyWhenAllowed()
         {
             Forget();

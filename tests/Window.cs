@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
@@ -58,6 +59,19 @@ namespace CalteVan.WebSetup.Tests
             button?.PerformClick();
             return button != null;
         });
+
+        private System.Windows.Forms.Timer Timer
+            => (System.Windows.Forms.Timer)typeof(ManagerForm).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_form);
+
+        /// <summary>Fires the periodic check now, as its timer does.</summary>
+        public bool Tick() => On(() =>
+        {
+            typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Timer, new object[] { EventArgs.Empty });
+            return true;
+        });
+
+        /// <summary>Whether a periodic check is due later.</summary>
+        public bool CheckIsDue => On(() => Timer.Enabled);
 
         public void Dispose()
         {

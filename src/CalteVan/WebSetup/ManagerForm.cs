@@ -169,7 +169,7 @@ namespace CalteVan.WebSetup
 
         async Task LoadAsync(bool periodic = false)
         {
-            if (_loading || _working || _ending) return;
+            if (_loading || _working || _ending) { if (periodic) Next(reached: false); return; }
             _loading = true;
             _checkNow.Enabled = _updateAll.Enabled = false;
             foreach (var r in _rows) r.Action.Enabled = false;
