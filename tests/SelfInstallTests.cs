@@ -74,6 +74,32 @@ namespace CalteVan.WebSetup.Tests
         }
 
         [Fact]
+        public void OlderDownloadStartsTheNewerInstalledCopyAsItIs()
+        {
+            Clean();
+            Directory.CreateDirectory(SelfInstall.InstallDir);
+            var newer = typeof(Window).Assembly.Location; // version 1.1.0, the setup 1.0.0
+            File.Copy(newer, SelfInstall.ExePath);
+            File.Copy(Setup, Path.Combine(SelfInstall.InstallDir, Path.GetFileName(Setup)));
+            using (var s = new Stage())
+            {
+                var first = Process.Start(new ProcessStartInfo(Setup, "/background /source=" + s.Source) { UseShellExecute = false });
+                Assert.True(first.WaitForExit(60000));
+                try
+                {
+                    Assert.True(Stage.Until(() => s.Host.Requests.Contains(Downloader.CatalogName)));
+                    Assert.Equal(1, KillInstalledCopy());
+                    Assert.Equal(File.ReadAllBytes(newer), File.ReadAllBytes(SelfInstall.ExePath));
+                }
+                finally
+                {
+                    KillInstalledCopy();
+                    Clean();
+                }
+            }
+        }
+
+        [Fact]
         public void OneCopyHoldsTheKeyAndHearsSignals()
         {
             using (SelfInstall.Claim(out var first))

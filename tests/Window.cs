@@ -93,11 +93,13 @@ namespace CalteVan.WebSetup.Tests
         /// </summary>
         private static int Main(string[] args)
         {
-            using (var rsa = new RSACryptoServiceProvider())
-            {
-                rsa.FromXmlString(File.ReadAllText(args[0]));
-                ReleaseKey.Current = rsa.ExportParameters(false);
-            }
+            // Started by a launcher, with no key file first, it keeps the release key.
+            if (File.Exists(args[0]))
+                using (var rsa = new RSACryptoServiceProvider())
+                {
+                    rsa.FromXmlString(File.ReadAllText(args[0]));
+                    ReleaseKey.Current = rsa.ExportParameters(false);
+                }
             using (var window = new ManagerForm(Options.Read(args)))
             {
                 var ctx = new ApplicationContext();

@@ -115,9 +115,9 @@ namespace CalteVan.WebSetup
         }
 
         /// <summary>
-        /// Copies this exe to the install folder and starts that copy. False only when
-        /// the copy could not be made, in which case running from where it is is still
-        /// right.
+        /// Copies this exe to the install folder, unless a newer copy is already there, and
+        /// starts that copy. False only when the copy could not be made, in which case
+        /// running from where it is is still right.
         /// </summary>
         public static bool InstallAndStart(bool background, string source = null)
         {
@@ -132,8 +132,10 @@ namespace CalteVan.WebSetup
             {
                 Directory.CreateDirectory(InstallDir);
                 var self = Path.GetFullPath(System.Windows.Forms.Application.ExecutablePath);
+                // A newer copy already in place is started as it is, never replaced by this older one.
+                var newer = installed != null && installed > Version;
                 Exception failed = null;
-                for (int i = 0; i < 10; i++) // the copy still running from before holds it open
+                for (int i = 0; i < 10 && !newer; i++) // the copy still running from before holds it open
                 {
                     try
                     {
@@ -148,7 +150,7 @@ namespace CalteVan.WebSetup
                 // it would start whatever was already sitting at that path.
                 if (failed != null) throw failed;
 
-                Register(installed == null);
+                if (!newer) Register(installed == null);
                 var args = (background ? BackgroundArgument : "")
                     + (source != null ? " \"/source=" + source + "\"" : "");
                 Process.Start(new ProcessStartInfo(ExePath, args.Trim())
