@@ -228,6 +228,7 @@ namespace CalteVan.WebSetup
             {
                 _message.Text = Texts.Offline;
                 foreach (var r in _rows) r.Action.Enabled = true;
+                _updateAll.Enabled = true;
                 Arrange();
                 Next(reached: false);
                 if (_options.Auto) { Result = 1; Close(); }
@@ -574,7 +575,7 @@ namespace CalteVan.WebSetup
                 QuitNow();
                 return true;
             }
-            catch (Exception e) when (e is IOException || e is HttpRequestException || e is System.ComponentModel.Win32Exception || e is UnauthorizedAccessException || e is OperationCanceledException)
+            catch (Exception e) when (e is IOException || e is InvalidDataException || e is HttpRequestException || e is System.ComponentModel.Win32Exception || e is UnauthorizedAccessException || e is OperationCanceledException)
             {
                 return false;
             }
