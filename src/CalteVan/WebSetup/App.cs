@@ -11,15 +11,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace CalteVan.WebSetup
@@ -104,11 +102,11 @@ namespace CalteVan.WebSetup
                     // only at entries already kept. So if the first entry with id "abc" fails
                     // Sane, a later valid "abc" is still kept, but if it passes, every later "abc"
                     // is dropped.
-                    foreach (var entry in System.Linq.Enumerable.Take(catalog.Products, MaxProducts))
+                    foreach (var entry in catalog.Products.Take(MaxProducts))
                     {
                         // A null element in the JSON array is skipped here. The id scan is linear
                         // over the kept list, which stays at most 20 long.
-                        if (entry != null && entry.Sane() && System.Linq.Enumerable.All(products, (k) => k.Id != entry.Id))
+                        if (entry != null && entry.Sane() && products.All((k) => k.Id != entry.Id))
                         {
                             products.Add(entry);
                         }
@@ -143,12 +141,10 @@ namespace CalteVan.WebSetup
             // Where runs first and IsActive short-circuits, so inactive entries never have their
             // signatures verified. OrderBy is stable and ThenBy breaks ties by ordinal id. For
             // example, entries (order 2, "b"), (1, "c") and (1, "a") come out as a, c, b.
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(
-                System.Linq.Enumerable.OrderBy(
-                    System.Linq.Enumerable.Where(Products, (e) => e.IsActive && e.Verify(key)),
-                    (e) => e.Order),
-                (e) => e.Id,
-                StringComparer.Ordinal));
+            return Products.Where((e) => e.IsActive && e.Verify(key))
+                .OrderBy((e) => e.Order)
+                .ThenBy((e) => e.Id, StringComparer.Ordinal)
+                .ToList();
         }
 
         /// <summary>
@@ -161,7 +157,7 @@ namespace CalteVan.WebSetup
             // Accepts 1 to 32 characters of lowercase ASCII letters and digits only. "app2"
             // passes, while "App2", "app-2" and any non-ASCII letter fail.
             return !string.IsNullOrEmpty(id) && id.Length <= 32 &&
-                System.Linq.Enumerable.All(id, (c) => (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9'));
+                id.All((c) => (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9'));
         }
 
         /// <summary>
@@ -301,8 +297,7 @@ namespace CalteVan.WebSetup
                 // come first. A null array yields an empty list. InfoSignedText signs this
                 // filtered list, so dropped options are neither offered nor part of the signed
                 // text.
-                return System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.Take(System.Linq.Enumerable.Where(Options ?? new string[0], Catalog.IsId), 10));
+                return (Options ?? new string[0]).Where(Catalog.IsId).Take(10).ToList();
             }
         }
 
