@@ -882,7 +882,7 @@ namespace CalteVan.WebSetup
 
             // Fallback per-user Programs folder named after the display name. It is used when no
             // uninstall entry exists or the entry lacks an InstallLocation.
-            string default_folder = Path.Combine(localAppData ?? "", "Programs", entry.Name);
+            string defaultFolder = Path.Combine(localAppData ?? "", "Programs", entry.Name);
             InstalledEntry registered = null;
             // A linear case-insensitive search, so the match holds even when the dictionary was
             // not built by Read with its ignore-case comparer.
@@ -897,7 +897,7 @@ namespace CalteVan.WebSetup
 
             if (registered != null)
             {
-                string where = string.IsNullOrEmpty(registered.InstallLocation) ? default_folder :
+                string where = string.IsNullOrEmpty(registered.InstallLocation) ? defaultFolder :
                     registered.InstallLocation;
                 // A registered entry whose folder lacks the program reads as not installed, as
                 // with keys left behind after the files were removed.
@@ -915,7 +915,7 @@ namespace CalteVan.WebSetup
             // Without a registry entry, only an Exe found in the default folder counts as an
             // install. With no Exe name there is nothing to test, so the product reads as not
             // installed, and no version is reported either way.
-            if (string.IsNullOrEmpty(entry.Exe) || !ProgramIn(default_folder))
+            if (string.IsNullOrEmpty(entry.Exe) || !ProgramIn(defaultFolder))
             {
                 return AppState.NotInstalled;
             }

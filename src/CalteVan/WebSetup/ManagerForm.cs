@@ -13,7 +13,7 @@ namespace CalteVan.WebSetup
 {
     sealed class ManagerForm : Form
     {
-        const int Width0 = 660, Side = 24, RowsTop = 104, ButtonWidth = 150;
+        const int ClientWidth = 660, Side = 24, RowsTop = 104, ButtonWidth = 150;
 
         readonly Options _options;
         readonly float _scale;
@@ -370,7 +370,7 @@ namespace CalteVan.WebSetup
             _close.Location = P(526, y);
             _updateAll.Location = P(368, y);
             _full.Location = P(Side, y + 44);
-            ClientSize = S(Width0, y + 72);
+            ClientSize = S(ClientWidth, y + 72);
         }
 
         async Task ActAsync(Row row)
@@ -425,10 +425,10 @@ namespace CalteVan.WebSetup
             }
 
             var said = SelfInstall.TextSetting("Announced").Split(';');
-            var new_ = _rows.Where(r => r.State == AppState.UpdateAvailable && !said.Contains(r.Entry.Id + " " + r.Entry.Version)).ToList();
-            if (new_.Count == 0) return;
+            var unannounced = _rows.Where(r => r.State == AppState.UpdateAvailable && !said.Contains(r.Entry.Id + " " + r.Entry.Version)).ToList();
+            if (unannounced.Count == 0) return;
             SelfInstall.Save("Announced", string.Join(";", _rows.Where(r => r.State == AppState.UpdateAvailable).Select(r => r.Entry.Id + " " + r.Entry.Version)));
-            if (!Visible) _tray?.ShowBalloonTip(8000, Texts.Suite, string.Format(Texts.UpdatesReady, string.Join(", ", new_.Select(r => r.Entry.Name + " " + r.Entry.Version))), ToolTipIcon.Info);
+            if (!Visible) _tray?.ShowBalloonTip(8000, Texts.Suite, string.Format(Texts.UpdatesReady, string.Join(", ", unannounced.Select(r => r.Entry.Name + " " + r.Entry.Version))), ToolTipIcon.Info);
         }
 
         async Task AutoAsync()
@@ -474,7 +474,7 @@ namespace CalteVan.WebSetup
                         var manifest = row.Entry.Manifest;
                         var watch = Stopwatch.StartNew();
                         long first = -1, offset = before;
-                        var w = new Progress<long>(have =>
+                        var progress = new Progress<long>(have =>
                         {
                             if (first < 0) first = have;
                             _progress.Value = (int)Math.Min(1000, (offset + have) * 1000 / total);
@@ -486,7 +486,7 @@ namespace CalteVan.WebSetup
                         });
 
                         string installer;
-                        try { installer = await downloader.InstallerAsync(manifest, w, ct); }
+                        try { installer = await downloader.InstallerAsync(manifest, progress, ct); }
                         catch (InvalidDataException) { failure = Texts.NotSigned; break; }
                         catch (IOException) { failure = Texts.DownloadFailed; break; }
 
