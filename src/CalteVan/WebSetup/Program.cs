@@ -47,8 +47,7 @@ namespace CalteVan.WebSetup
             }
 
             // One running copy: a second start raises the first`s window instead.
-            bool first;
-            using (var mine = SelfInstall.Claim(out first))
+            using (var mine = SelfInstall.Claim(out var first))
             {
                 if (!first)
                 {

@@ -54,8 +54,7 @@ namespace CalteVan.WebSetup
 
         public static bool AnotherRuns()
         {
-            Mutex m;
-            if (!Mutex.TryOpenExisting(Name("Instance"), out m)) return false;
+            if (!Mutex.TryOpenExisting(Name("Instance"), out var m)) return false;
             m.Dispose();
             return true;
         }
@@ -108,8 +107,7 @@ namespace CalteVan.WebSetup
             try
             {
                 if (!File.Exists(ExePath)) return null;
-                var ok = Version.TryParse(FileVersionInfo.GetVersionInfo(ExePath).FileVersion ?? "", out var v);
-                return ok ? v : null;
+                return Version.TryParse(FileVersionInfo.GetVersionInfo(ExePath).FileVersion ?? "", out var v) ? v : null;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { return null; }
         }
