@@ -463,10 +463,9 @@ namespace CalteVan.WebSetup
             string failure = null;
             try
             {
-                long total;
                 using (var downloader = NewDownloader())
                 {
-                    total = Math.Max(1, order.Sum(r => r.Entry.Size));
+                    var total = Math.Max(1, order.Sum(r => r.Entry.Size));
                     long before = 0;
                     foreach (var row in order)
                     {
@@ -570,7 +569,7 @@ namespace CalteVan.WebSetup
                 {
                     path = await downloader.InstallerAsync(m, new Progress<long>(), CancellationToken.None);
                     if (!await Task.Run(() => m.Matches(path))) { TryDelete(path); return false; }
-                    Process.Start(new ProcessStartInfo(path, "/background") { UseShellExecute = false, WorkingDirectory = downloader.Folder });
+                    Process.Start(new ProcessStartInfo(path, SelfInstall.BackgroundArgument) { UseShellExecute = false, WorkingDirectory = downloader.Folder });
                 }
                 QuitNow();
                 return true;
